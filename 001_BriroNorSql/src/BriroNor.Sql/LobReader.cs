@@ -26,7 +26,8 @@ internal sealed class LobReader(MdfFile file)
         byte[]? data = record.Value.Kind switch
         {
             0 => SmallRoot(record.Value.Payload),       // kind 0: root inline
-            2 or 5 => Tree(record.Value.Payload, long.MaxValue, 0),
+            2 => Tree(record.Value.Payload, long.MaxValue, 0),
+            5 => LargeRoot(record.Value.Payload),
             3 => record.Value.Payload.ToArray(),        // kind 3: passive text record
             _ => null,
         };
@@ -106,12 +107,32 @@ internal sealed class LobReader(MdfFile file)
         return output.ToArray();
     }
 
-    // A root that holds the value itself: a 16-bit length, then the value from byte 8.
+    // A root that holds the value itself: a 16-bit length, then the value from byte 6.
     static byte[]? SmallRoot(ReadOnlySpan<byte> data)
     {
         if (data.Length < 8) return null;
         int length = BinaryPrimitives.ReadUInt16LittleEndian(data);
-        return 8 + length <= data.Length ? data.Slice(8, length).ToArray() : null;
+        return 6 + length <= data.Length ? data.Slice(6, length).ToArray() : null;
+    }
+
+    // A large root (type 5): max links, current links, level, 4 unused bytes, then links of
+    // 12 bytes (the cumulative size and the row id), each followed at the root's level.
+    byte[]? LargeRoot(ReadOnlySpan<byte> node)
+    {
+        if (node.Length < 10)
+            return null;
+        int count = BinaryPrimitives.ReadUInt16LittleEndian(node[2..]);
+        int level = BinaryPrimitives.ReadUInt16LittleEndian(node[4..]);
+        var output = new MemoryStream();
+        long written = 0;
+        for (int i = 0, off = 10; i < count && off + 12 <= node.Length; i++, off += 12)
+        {
+            long endHint = BinaryPrimitives.ReadUInt32LittleEndian(node[off..]);
+            if (!Append(output, RowId(node[(off + 4)..]), endHint - written, level))
+                return null;
+            written = endHint;
+        }
+        return output.ToArray();
     }
 
     static (long Page, int Slot) RowId(ReadOnlySpan<byte> p) =>

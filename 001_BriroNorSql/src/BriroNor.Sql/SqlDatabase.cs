@@ -275,7 +275,7 @@ public sealed class SqlDatabase : IDisposable
     public IEnumerable<(object?[] Values, bool Deleted)> ReadRows(SqlTable table, bool deleted = false,
         CancellationToken ct = default)
     {
-        var lob = new LobReader(_file, _pagesByUnit);
+        var lob = new LobReader(_file);
         var wantCols = table.Columns;
         if (wantCols.Count == 0 || table.Compressed) yield break;
         if (!_pagesByUnit.TryGetValue(table.InRowUnit, out var pages)) yield break;
@@ -337,16 +337,17 @@ public sealed class SqlDatabase : IDisposable
             {
                 if (col.VarIndex >= r.VarCount) continue;                 // trimmed trailing column
                 var b = r.Var(col.VarIndex, out bool isLob);
-                values[i] = isLob ? lob.Read(b, col) :
-                    col.TypeId is (byte)SqlTypeId.Text or (byte)SqlTypeId.Image or (byte)SqlTypeId.NText
+                values[i] =
+                    col.TypeId is SqlTypes.Text or SqlTypes.Image or SqlTypes.NText
                         ? lob.ReadTextPointer(b, col) :
-                    col.TypeId == (byte)SqlTypeId.Xml ? BinaryXml.ToText(b.ToArray()) :
+                    isLob ? lob.Read(b, col) :
+                    col.TypeId == SqlTypes.Xml ? BinaryXml.ToText(b.ToArray()) :
                         SqlTypes.Decode(col, b);
             }
             else
             {
                 int at = col.FixedOffset - 4;                             // minus the 4-byte record header
-                if (col.TypeId == (byte)SqlTypeId.Bit)
+                if (col.TypeId == SqlTypes.Bit)
                 {
                     values[i] = (r.Fixed[at] & (1 << col.BitPosition)) != 0;
                     continue;

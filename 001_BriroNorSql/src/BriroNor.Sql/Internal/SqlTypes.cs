@@ -164,7 +164,7 @@ public static class SqlTypes {
     /// <summary>A T-SQL literal for this value, taking the column's type into account.</summary>
     public static string Literal(object? value, SqlColumn column) {
         switch (value) {
-            case DateTime d when column.TypeId is DateTime: return $"'{d:yyyy-MM-ddTHH:mm:ss.fff}'"; // ISO 8601: fixed, culture-independent
+            case DateTime d when column.TypeId == DateTime: return $"'{d:yyyy-MM-ddTHH:mm:ss.fff}'"; // ISO 8601: fixed, culture-independent
             case DateTime d when column.TypeId is SmallDateTime: return $"'{d:yyyy-MM-ddTHH:mm:ss}'";
             case string s when column.TypeId is Text or VarChar or Char: return "'" + s.Replace("'", "''") + "'";
             default: return Literal(value);

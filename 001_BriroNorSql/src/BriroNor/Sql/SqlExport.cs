@@ -36,7 +36,7 @@ public static class SqlExporter
         result.Warnings.AddRange(db.Warnings);
         try
         {
-            if (options.Format == SqlExportFormat.SqlScript)
+            if (options.Format == SqlExportFormat.Script)
                 WriteScript(db, tables, output, options, result, progress, ct);
             else
                 WriteCsv(db, tables, output, options, result, progress, ct);
