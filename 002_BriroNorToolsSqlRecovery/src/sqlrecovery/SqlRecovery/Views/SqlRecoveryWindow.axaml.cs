@@ -13,7 +13,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using BriroNor.Core.Diagnostics;
 using BriroNor.Core.Logging;
 using BriroNor.UI.Services;
 using BriroNor.UI.Views;
@@ -29,7 +28,11 @@ public partial class SqlRecoveryWindow : Window
 
     private Border? DropZone;
 
-    public SqlRecoveryWindow() => BuildLayout();
+    public SqlRecoveryWindow()
+    {
+        BuildLayout();
+        Closed += (_, _) => (DataContext as IDisposable)?.Dispose();
+    }
 
     private SqlRecoveryViewModel? Vm => DataContext as SqlRecoveryViewModel;
 
@@ -48,13 +51,13 @@ public partial class SqlRecoveryWindow : Window
         var path = await FilePicker.PickFileAsync(StorageProvider,
             "Choose the damaged SQL Server database (.mdf)",
             FilePicker.FilterMdf);
-        if (path != null) this.Vm?.Open(path);
+        if (path != null && this.Vm != null) await this.Vm.OpenFileAsync(path);
     }
 
     private async void OnChooseFolderClick(object? sender, RoutedEventArgs e)
     {
         var folder = await FilePicker.PickFolderAsync(StorageProvider, "Choose a folder for the recovered data");
-        if (folder != null && this.Vm != null) this.Vm.TargetFolder = folder;
+        if (folder != null && this.Vm != null) this.Vm.OutputFolder = folder;
     }
 
     private void OnDragOver(object? sender, DragEventArgs e)
@@ -63,11 +66,11 @@ public partial class SqlRecoveryWindow : Window
         e.Handled = true;
     }
 
-    private void OnDrop(object? sender, DragEventArgs e)
+    private async void OnDrop(object? sender, DragEventArgs e)
     {
         var path = FirstMdf(e);
-        if (path != null) this.Vm?.Open(path);
         e.Handled = true;
+        if (path != null && this.Vm != null) await this.Vm.OpenFileAsync(path);
     }
 
     private static string? FirstMdf(DragEventArgs e)
@@ -87,14 +90,17 @@ public partial class SqlRecoveryWindow : Window
     {
         AppLog.Log.Information("sql-recovery: opening the license dialog.");
         await LicenseDialog.ShowAsync(this, Icon);
-        if (Vm != null) Dispatcher.UIThread.Post(() => Vm.LicenseChanged());
+        if (Vm != null) Dispatcher.UIThread.Post(() => Vm.Licensing.RefreshDemo());
     }
 
     private async void OnSaveReportClick(object? sender, RoutedEventArgs e)
     {
         var path = await FilePicker.SaveFileAsync(StorageProvider,
             "Save recovery report", "recovery-report.txt", FilePicker.FilterTxt);
-        if (path != null) Vm?.SaveReport(path);
+        if (path != null && Vm != null)
+        {
+            await File.WriteAllTextAsync(path, Vm.BuildReport());
+        }
     }
 
     private void BuildLayout()
@@ -189,7 +195,7 @@ public partial class SqlRecoveryWindow : Window
 
         return new ScrollViewer
         {
-            [!IsVisibleProperty] = new Binding("IsPickStep"),
+            [!IsVisibleProperty] = new Binding("IsSelect"),
             Content = new StackPanel
             {
                 Margin = new Thickness(52, 48, 52, 48),
@@ -201,7 +207,7 @@ public partial class SqlRecoveryWindow : Window
                     new TextBlock
                     {
                         Classes = { "eyebrow" },
-                        [!TextBlock.TextProperty] = new Binding("Eyebrow"),
+                        [!TextBlock.TextProperty] = new Binding("Brand.FullProductName"),
                     },
                     new TextBlock
                     {
@@ -216,7 +222,7 @@ public partial class SqlRecoveryWindow : Window
                         Text = "Choose the SQL Server data file (.mdf) that will not attach, reports errors or is marked suspect. Its tables are read straight from the file; SQL Server is not needed. The file is only read, never changed.",
                     },
                     DropZone,
-                    ErrorBanner("OpenError", 760),
+                    ErrorBanner("SelectError", 760),
                     new Border
                     {
                         Classes = { "card" },
@@ -279,7 +285,7 @@ public partial class SqlRecoveryWindow : Window
             },
             new ProgressBar
             {
-                [!RangeBase.ValueProperty] = new Binding("ScanProgress"),
+                [!RangeBase.ValueProperty] = new Binding("ScanPercent"),
                 Height = 8,
                 CornerRadius = new CornerRadius(4),
             },
@@ -294,7 +300,7 @@ public partial class SqlRecoveryWindow : Window
                 Classes = { "secondary" },
                 Content = "Stop",
                 HorizontalAlignment = HorizontalAlignment.Center,
-                [!Button.CommandProperty] = new Binding("CancelScanCommand"),
+                [!Button.CommandProperty] = new Binding("StopScanCommand"),
                 Margin = new Thickness(0, 8, 0, 0),
             },
         }
@@ -319,7 +325,7 @@ public partial class SqlRecoveryWindow : Window
                         {
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("SelectionSummary"),
+                                [!TextBlock.TextProperty] = new Binding("SelectionText"),
                                 Classes = { "muted" },
                                 FontSize = 12,
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -377,7 +383,7 @@ public partial class SqlRecoveryWindow : Window
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("PreviewInfo"),
+                                [!TextBlock.TextProperty] = new Binding("PreviewNote"),
                                 Classes = { "muted" },
                                 FontSize = 12,
                                 VerticalAlignment = VerticalAlignment.Center,
@@ -402,7 +408,7 @@ public partial class SqlRecoveryWindow : Window
                                 },
                                 new ItemsControl
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("PreviewRows"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("Preview"),
                                     ItemTemplate = new FuncDataTemplate<PreviewRow>((_, _) => BuildPreviewRow()),
                                 },
                             }
@@ -414,7 +420,7 @@ public partial class SqlRecoveryWindow : Window
 
         return new Grid
         {
-            [!IsVisibleProperty] = new Binding("IsTablesStep"),
+            [!IsVisibleProperty] = new Binding("IsTables"),
             Margin = new Thickness(40, 36, 40, 28),
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,*,Auto"),
             Children =
@@ -445,7 +451,7 @@ public partial class SqlRecoveryWindow : Window
                 new TextBlock
                 {
                     [Grid.RowProperty] = 1,
-                    [!TextBlock.TextProperty] = new Binding("ScanVerdict"),
+                    [!TextBlock.TextProperty] = new Binding("DatabaseInfo"),
                     TextWrapping = TextWrapping.Wrap,
                     FontSize = 14,
                     Margin = new Thickness(0, 12, 0, 0),
@@ -457,10 +463,10 @@ public partial class SqlRecoveryWindow : Window
                     CornerRadius = new CornerRadius(10),
                     Padding = new Thickness(14, 10, 14, 10),
                     Margin = new Thickness(0, 10, 0, 0),
-                    [!IsVisibleProperty] = new Binding("ScanHealth") { Converter = StringConverters.IsNotNullOrEmpty },
+                    [!IsVisibleProperty] = new Binding("WarningText") { Converter = StringConverters.IsNotNullOrEmpty },
                     Child = new TextBlock
                     {
-                        [!TextBlock.TextProperty] = new Binding("ScanHealth"),
+                        [!TextBlock.TextProperty] = new Binding("WarningText"),
                         TextWrapping = TextWrapping.Wrap,
                     },
                 },
@@ -488,7 +494,7 @@ public partial class SqlRecoveryWindow : Window
                         new Button
                         {
                             Classes = { "primary" },
-                            [!Button.CommandProperty] = new Binding("NextCommand"),
+                            [!Button.CommandProperty] = new Binding("GoToSaveCommand"),
                             Content = new StackPanel
                             {
                                 Orientation = Orientation.Horizontal,
@@ -537,7 +543,7 @@ public partial class SqlRecoveryWindow : Window
         {
             CornerRadius = new CornerRadius(12),
             Padding = new Thickness(18),
-            [!IsVisibleProperty] = new Binding("License.IsTrial"),
+            [!IsVisibleProperty] = new Binding("Licensing.IsDemo"),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -559,13 +565,13 @@ public partial class SqlRecoveryWindow : Window
                         {
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("License.Title"),
+                                [!TextBlock.TextProperty] = new Binding("Licensing.Title"),
                                 FontWeight = FontWeight.SemiBold,
                             },
                             new TextBlock
                             {
                                 Classes = { "muted" },
-                                [!TextBlock.TextProperty] = new Binding("License.Message"),
+                                [!TextBlock.TextProperty] = new Binding("Licensing.Message"),
                                 TextWrapping = TextWrapping.Wrap,
                             },
                         }
@@ -577,7 +583,7 @@ public partial class SqlRecoveryWindow : Window
 
         return new ScrollViewer
         {
-            [!IsVisibleProperty] = new Binding("IsSaveStep"),
+            [!IsVisibleProperty] = new Binding("IsSave"),
             Content = new StackPanel
             {
                 Margin = new Thickness(52, 48, 52, 48),
@@ -589,7 +595,7 @@ public partial class SqlRecoveryWindow : Window
                     new TextBlock
                     {
                         Classes = { "eyebrow" },
-                        [!TextBlock.TextProperty] = new Binding("Scan.Database.Name"),
+                        [!TextBlock.TextProperty] = new Binding("FileName"),
                     },
                     new TextBlock
                     {
@@ -605,9 +611,9 @@ public partial class SqlRecoveryWindow : Window
                             Spacing = 10,
                             Children =
                             {
-                                FormatOption("ExportAsSql", "SQL script (.sql)",
+                                FormatOption("IsScript", "SQL script (.sql)",
                                     "CREATE TABLE and INSERT statements that rebuild the tables in SQL Server."),
-                                FormatOption("ExportAsCsv", "CSV files",
+                                FormatOption("IsCsv", "CSV files",
                                     "One file per table, for Excel or to import into any database."),
                                 new CheckBox
                                 {
@@ -625,7 +631,7 @@ public partial class SqlRecoveryWindow : Window
                                     Classes = { "muted" },
                                     FontSize = 12.5,
                                     TextWrapping = TextWrapping.Wrap,
-                                    [!TextBlock.TextProperty] = new Binding("OutputNote"),
+                                    [!TextBlock.TextProperty] = new Binding("FormatNote"),
                                 },
                             }
                         }
@@ -648,13 +654,13 @@ public partial class SqlRecoveryWindow : Window
                                     ColumnDefinitions = new ColumnDefinitions("*,Auto"),
                                     Children =
                                     {
-                                        new TextBox { [!TextBox.TextProperty] = new Binding("TargetFolder") },
+                                        new TextBox { [!TextBox.TextProperty] = new Binding("OutputFolder") },
                                         changeFolder,
                                     }
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("OutputNameLabel"),
+                                    [!TextBlock.TextProperty] = new Binding("NameLabel"),
                                     FontWeight = FontWeight.SemiBold,
                                     Margin = new Thickness(0, 6, 0, 0),
                                 },
@@ -691,7 +697,7 @@ public partial class SqlRecoveryWindow : Window
 
     private Control BuildSavingStep() => new StackPanel
     {
-        [!IsVisibleProperty] = new Binding("IsSaving"),
+        [!IsVisibleProperty] = new Binding("IsWorking"),
         VerticalAlignment = VerticalAlignment.Center,
         HorizontalAlignment = HorizontalAlignment.Center,
         Spacing = 16,
@@ -707,13 +713,13 @@ public partial class SqlRecoveryWindow : Window
             },
             new ProgressBar
             {
-                [!RangeBase.ValueProperty] = new Binding("SaveProgress"),
+                [!RangeBase.ValueProperty] = new Binding("WorkPercent"),
                 Height = 10,
                 CornerRadius = new CornerRadius(5),
             },
             new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding("SaveStatus"),
+                [!TextBlock.TextProperty] = new Binding("WorkStatus"),
                 HorizontalAlignment = HorizontalAlignment.Center,
                 FontSize = 14,
                 TextTrimming = TextTrimming.CharacterEllipsis,
@@ -723,7 +729,7 @@ public partial class SqlRecoveryWindow : Window
                 Classes = { "secondary" },
                 Content = "Stop",
                 HorizontalAlignment = HorizontalAlignment.Center,
-                [!Button.CommandProperty] = new Binding("CancelSaveCommand"),
+                [!Button.CommandProperty] = new Binding("StopCommand"),
                 Margin = new Thickness(0, 10, 0, 0),
             },
         }
@@ -749,7 +755,7 @@ public partial class SqlRecoveryWindow : Window
 
         return new ScrollViewer
         {
-            [!IsVisibleProperty] = new Binding("IsDoneStep"),
+            [!IsVisibleProperty] = new Binding("IsDone"),
             Content = new StackPanel
             {
                 Margin = new Thickness(52, 48, 52, 48),
@@ -786,14 +792,14 @@ public partial class SqlRecoveryWindow : Window
                             {
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("ResultSummary"),
+                                    [!TextBlock.TextProperty] = new Binding("ResultText"),
                                     TextWrapping = TextWrapping.Wrap,
                                     FontSize = 14.5,
                                     LineHeight = 22,
                                 },
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("OutputNote"),
+                                    [!TextBlock.TextProperty] = new Binding("FormatNote"),
                                     Classes = { "muted" },
                                     TextWrapping = TextWrapping.Wrap,
                                 },
@@ -801,7 +807,7 @@ public partial class SqlRecoveryWindow : Window
                                 {
                                     Classes = { "muted" },
                                     FontSize = 12,
-                                    [!TextBlock.TextProperty] = new Binding("ResultDetails"),
+                                    [!TextBlock.TextProperty] = new Binding("ResultPath"),
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                             }
@@ -812,10 +818,10 @@ public partial class SqlRecoveryWindow : Window
                         Classes = { "health" },
                         CornerRadius = new CornerRadius(10),
                         Padding = new Thickness(14, 10, 14, 10),
-                        [!IsVisibleProperty] = new Binding("ResultHealth") { Converter = StringConverters.IsNotNullOrEmpty },
+                        [!IsVisibleProperty] = new Binding("ResultWarnings") { Converter = StringConverters.IsNotNullOrEmpty },
                         Child = new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ResultHealth"),
+                            [!TextBlock.TextProperty] = new Binding("ResultWarnings"),
                             TextWrapping = TextWrapping.Wrap,
                         },
                     },
@@ -823,7 +829,7 @@ public partial class SqlRecoveryWindow : Window
                     {
                         CornerRadius = new CornerRadius(12),
                         Padding = new Thickness(16),
-                        [!IsVisibleProperty] = new Binding("ShowTrialNotice"),
+                        [!IsVisibleProperty] = new Binding("ResultLimited"),
                         Child = new Grid
                         {
                             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -831,7 +837,7 @@ public partial class SqlRecoveryWindow : Window
                             {
                                 new TextBlock
                                 {
-                                    [!TextBlock.TextProperty] = new Binding("TrialNotice"),
+                                    [!TextBlock.TextProperty] = new Binding("ResultLimitText"),
                                     TextWrapping = TextWrapping.Wrap,
                                     VerticalAlignment = VerticalAlignment.Center,
                                 },
@@ -848,8 +854,8 @@ public partial class SqlRecoveryWindow : Window
                             new Button
                             {
                                 Classes = { "primary" },
-                                [!ContentControl.ContentProperty] = new Binding("OpenOutputLabel"),
-                                [!Button.CommandProperty] = new Binding("OpenOutputCommand"),
+                                [!ContentControl.ContentProperty] = new Binding("OpenLabel"),
+                                [!Button.CommandProperty] = new Binding("OpenResultCommand"),
                             },
                             new Button
                             {
@@ -862,7 +868,7 @@ public partial class SqlRecoveryWindow : Window
                             {
                                 Classes = { "secondary" },
                                 Content = "Recover another",
-                                [!Button.CommandProperty] = new Binding("RecoverAnotherCommand"),
+                                [!Button.CommandProperty] = new Binding("StartOverCommand"),
                             },
                         }
                     },
@@ -870,6 +876,78 @@ public partial class SqlRecoveryWindow : Window
             }
         };
     }
+
+    private static Control BuildTableItem() => new Grid
+    {
+        ColumnDefinitions = new ColumnDefinitions("Auto,*"),
+        Children =
+        {
+            new CheckBox
+            {
+                [!ToggleButton.IsCheckedProperty] = new Binding("IsSelected"),
+                [!IsEnabledProperty] = new Binding("CanSave"),
+                VerticalAlignment = VerticalAlignment.Center,
+                MinWidth = 0,
+                Margin = new Thickness(0, 0, 6, 0),
+            },
+            new StackPanel
+            {
+                [Grid.ColumnProperty] = 1,
+                Spacing = 1,
+                VerticalAlignment = VerticalAlignment.Center,
+                Children =
+                {
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Name"),
+                        FontWeight = FontWeight.SemiBold,
+                        TextTrimming = TextTrimming.CharacterEllipsis,
+                    },
+                    new TextBlock
+                    {
+                        [!TextBlock.TextProperty] = new Binding("Details"),
+                        Classes = { "muted" },
+                        FontSize = 12,
+                        TextTrimming = TextTrimming.CharacterEllipsis,
+                    },
+                }
+            },
+        }
+    };
+
+    private static Panel BuildPreviewColumnsPanel() => new StackPanel { Orientation = Orientation.Horizontal };
+
+    private static Control BuildPreviewHeader() => Dynamic(new Border
+    {
+        Width = 190,
+        Padding = new Thickness(8, 6),
+        BorderBrush = new ImmutableSolidColorBrush(0xFFE4E7EC),
+        BorderThickness = new Thickness(0, 0, 1, 0),
+        Child = PreviewCell(FontWeight.SemiBold),
+    }, Border.BackgroundProperty, "AccentSoftBrush");
+
+    private static Control BuildPreviewRow() => new ItemsControl
+    {
+        [!ItemsControl.ItemsSourceProperty] = new Binding("Cells"),
+        ItemsPanel = new FuncTemplate<Panel?>(() => BuildPreviewColumnsPanel()),
+        ItemTemplate = new FuncDataTemplate<string>((_, _) => new Border
+        {
+            Width = 190,
+            Padding = new Thickness(8, 5),
+            BorderBrush = new ImmutableSolidColorBrush(0xFFEEF0F3),
+            BorderThickness = new Thickness(0, 0, 1, 1),
+            Child = PreviewCell(FontWeight.Normal),
+        }),
+    };
+
+    private static TextBlock PreviewCell(FontWeight weight) => new()
+    {
+        [!TextBlock.TextProperty] = new Binding(),
+        [!ToolTip.TipProperty] = new Binding(),
+        FontWeight = weight,
+        FontSize = 12,
+        TextTrimming = TextTrimming.CharacterEllipsis,
+    };
 
     private Border IconBadge(string icon, double size) => new()
     {

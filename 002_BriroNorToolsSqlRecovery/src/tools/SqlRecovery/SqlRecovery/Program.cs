@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using BriroNor.Core.Licensing;
 using BriroNor.Tools.SqlRecovery.Views;
 using BriroNor.UI;
 using BriroNor.Tools.SqlRecovery.ViewModels;
@@ -48,7 +49,7 @@ public class SqlApp : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             string[] args = desktop.Args ?? Array.Empty<string>();
-            SqlRecoveryViewModel vm = new(brand, null);
+            SqlRecoveryViewModel vm = new(brand, new TrialCounter(SqlTool.Info, SqlTool.DemoRows));
             SqlRecoveryWindow window = new() { DataContext = vm };
 
             // Started with a file: open it once the window is up.

@@ -335,7 +335,7 @@ public sealed partial class SqlRecoveryViewModel : ToolShellViewModel, IDisposab
 		var tables = Tables.Where(t => t.IsSelected).Select(t => t.Table).ToList();
 		var options = new SqlExportOptions
 		{
-			Format = IsScript ? SqlExportFormat.TSql : SqlExportFormat.Csv,
+			Format = IsScript ? SqlExportFormat.Script : SqlExportFormat.Csv,
 			IncludeDeleted = IncludeDeleted,
 			MaxRowsPerTable = demo ? Licensing.ItemLimit : null,
 		};

@@ -1,0 +1,12 @@
+using Serilog;
+
+namespace BriroNor.Core.Logging;
+
+/// <summary>The program's log, a daily file under the user's application-data folder.</summary>
+public static class AppLog
+{
+    public static ILogger Log { get; } = new LoggerConfiguration()
+        .WriteTo.File(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "BriroNor", "logs", "log-.txt"), rollingInterval: RollingInterval.Day)
+        .CreateLogger();
+}
