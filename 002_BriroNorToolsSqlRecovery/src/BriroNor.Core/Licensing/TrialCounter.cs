@@ -10,7 +10,7 @@ namespace BriroNor.Core.Licensing;
 /// </summary>
 public sealed class TrialCounter : ObservableObject
 {
-    public const int FreeSaves = 3;
+    private const int FreeSaves = 3;
 
     private readonly ToolInfo _tool;
     private readonly string _file;
