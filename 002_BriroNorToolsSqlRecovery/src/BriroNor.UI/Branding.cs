@@ -8,8 +8,7 @@ public sealed class Branding
     private Branding(ToolInfo tool) => Tool = tool;
 
     public ToolInfo Tool { get; }
-    public string CompanyName => "BriroNor";
-    public string FullProductName => $"{CompanyName} {Tool.Name}";
+    public string FullProductName => $"BriroNor {Tool.Name}";
 
     public Color Page { get; } = Color.Parse("#F6F7F9");
     public Color Accent { get; } = Color.Parse("#1F5FD1");
