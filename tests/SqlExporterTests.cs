@@ -1,3 +1,4 @@
+using System.Globalization;
 using BriroNor.Sql;
 using Xunit;
 
@@ -88,6 +89,24 @@ public sealed class SqlExporterTests : IDisposable
         Assert.Equal(1 + 25, File.ReadAllLines(Path.Combine(result.Output, "dbo.People.csv")).Length);
         Assert.Equal(3, File.ReadAllLines(Path.Combine(result.Output, "sales.Orders.csv")).Length);
         Assert.Equal(TestMdf.PeopleRows - 25, result.SkippedByLimit);
+    }
+
+    [Fact]
+    public void Dates_are_written_the_same_on_every_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");   // Buddhist years
+        try
+        {
+            Assert.Contains("'1985-07-14T09:30:15.123'", File.ReadAllText(Export(Out("shop.sql"), SqlExportFormat.Script).Output));
+            var people = File.ReadAllLines(Path.Combine(Export(Out("csv"), SqlExportFormat.Csv).Output, "dbo.People.csv"));
+            Assert.Contains(",1985-07-14 09:30:15.123,", people[1]);
+            Assert.Contains(",2000-01-03,", people[2]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

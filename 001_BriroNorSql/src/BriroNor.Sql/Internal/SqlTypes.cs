@@ -164,8 +164,8 @@ public static class SqlTypes {
     /// <summary>A T-SQL literal for this value, taking the column's type into account.</summary>
     public static string Literal(object? value, SqlColumn column) {
         switch (value) {
-            case DateTime d when column.TypeId == DateTime: return $"'{d:yyyy-MM-ddTHH:mm:ss.fff}'"; // ISO 8601: fixed, culture-independent
-            case DateTime d when column.TypeId is SmallDateTime: return $"'{d:yyyy-MM-ddTHH:mm:ss}'";
+            case DateTime d when column.TypeId == DateTime: return string.Create(CultureInfo.InvariantCulture, $"'{d:yyyy-MM-ddTHH:mm:ss.fff}'"); // ISO 8601: fixed, culture-independent
+            case DateTime d when column.TypeId is SmallDateTime: return string.Create(CultureInfo.InvariantCulture, $"'{d:yyyy-MM-ddTHH:mm:ss}'");
             case string s when column.TypeId is Text or VarChar or Char: return "'" + s.Replace("'", "''") + "'";
             default: return Literal(value);
         }
@@ -180,10 +180,10 @@ public static class SqlTypes {
         byte[] b => b.Length == 0 ? "0x" : "0x" + Convert.ToHexString(b),
         // a guid is written as its quoted string form
         Guid g => $"'{g}'",
-        DateTime d => $"'{d:yyyy-MM-ddTHH:mm:ss.fffffff}'",
-        DateOnly d => $"'{d:yyyy-MM-dd}'",
+        DateTime d => string.Create(CultureInfo.InvariantCulture, $"'{d:yyyy-MM-ddTHH:mm:ss.fffffff}'"),
+        DateOnly d => string.Create(CultureInfo.InvariantCulture, $"'{d:yyyy-MM-dd}'"),
         TimeSpan t => $"'{t:hh\\:mm\\:ss\\.fffffff}'",
-        DateTimeOffset d => $"'{d:yyyy-MM-ddTHH:mm:ss.fffffffzzz}'",
+        DateTimeOffset d => string.Create(CultureInfo.InvariantCulture, $"'{d:yyyy-MM-ddTHH:mm:ss.fffffffzzz}'"),
         // round-trip format in the invariant culture; never a culture's comma
         float f => f.ToString("R", CultureInfo.InvariantCulture),
         double d => d.ToString("R", CultureInfo.InvariantCulture),
@@ -197,9 +197,9 @@ public static class SqlTypes {
         string s => s,
         bool b => b ? "1" : "0",
         byte[] b => "0x" + Convert.ToHexString(b),
-        DateTime d => d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd") : d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF"), // a midnight time is left off
-        DateOnly d => d.ToString("yyyy-MM-dd"),
-        DateTimeOffset d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF zzz"),
+        DateTime d => d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF", CultureInfo.InvariantCulture), // a midnight time is left off
+        DateOnly d => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+        DateTimeOffset d => d.ToString("yyyy-MM-dd HH:mm:ss.FFFFFFF zzz", CultureInfo.InvariantCulture),
         float f => f.ToString("R", CultureInfo.InvariantCulture), // round-trip; never a culture's comma
         double d => d.ToString("R", CultureInfo.InvariantCulture),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
