@@ -14,7 +14,7 @@ public sealed class SqlRecoveryViewModelTests : IDisposable
 
     public SqlRecoveryViewModelTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir.CreateSubdirectory("config").FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir.FullName, "config"));   // made by the program
         _mdf = TestMdf.Write(_dir.CreateSubdirectory("data").FullName);
     }
 
@@ -73,6 +73,7 @@ public sealed class SqlRecoveryViewModelTests : IDisposable
         Assert.StartsWith("Free demo: the first 25 rows of each table were saved; 5 more rows can be recovered. 2 of 3 free saves left.",
                           vm.ResultLimitText);
         Assert.Contains("INSERT INTO [dbo].[People]", File.ReadAllText(vm.ResultPath));
+        Assert.Equal("1", File.ReadAllText(Path.Combine(_dir.FullName, "config", "BriroNor", "sql.demo")));
 
         vm.StartOverCommand.Execute(null);
         Assert.True(vm.IsSelect);

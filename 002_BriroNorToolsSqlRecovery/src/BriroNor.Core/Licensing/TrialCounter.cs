@@ -20,7 +20,8 @@ public sealed class TrialCounter : ObservableObject
     {
         _tool = tool;
         ItemLimit = itemLimit;
-        _file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        _file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+            Environment.SpecialFolderOption.Create),
             "BriroNor", tool.Id + ".demo");
         _used = ReadUsed();
     }

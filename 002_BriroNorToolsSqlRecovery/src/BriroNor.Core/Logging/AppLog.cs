@@ -6,7 +6,8 @@ namespace BriroNor.Core.Logging;
 public static class AppLog
 {
     public static ILogger Log { get; } = new LoggerConfiguration()
-        .WriteTo.File(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        .WriteTo.File(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+            Environment.SpecialFolderOption.Create),
             "BriroNor", "logs", "log-.txt"), rollingInterval: RollingInterval.Day)
         .CreateLogger();
 }
