@@ -25,6 +25,8 @@ public class BinaryXmlTests
         Bytes(0xF8, 3, 0xF6, 4, 0x02, 0x2A, 0, 0, 0, 0xF5);                        // <p:item id="42"> (int)
         Bytes(0x0A, 7, 5, 2, 0, 0xE2, 0x04, 0, 0, 0xF7);                            // decimal(5,2) -12.50
         Bytes(0xF3); Str(" note ");                                                 // comment
+        Bytes(0xF2); Str("x<"); Bytes(0xF2); Str("y"); Bytes(0xF1);                 // CDATA in two chunks
+        Bytes(0xED); Str("&t");                                                     // text node
         Bytes(0xF8, 5, 0xF5, 0x10, 9, 0xE4, 0x04, 0, 0, (byte)'h', 0xE9, (byte)'l', (byte)'l', (byte)'o', 0xF7); // varchar, code page 1252
         Bytes(0xF8, 5, 0xF5, 0x85, 3, 1, 2, 3, 0xF7);                               // base64Binary
         Bytes(0xF8, 5, 0xF5, 0x12, 0x3B, 0x90, 0, 0, 0x9A, 0x51, 0x43, 0, 0xF7);    // datetime: 36923 days, 4411802/300 s
@@ -38,7 +40,7 @@ public class BinaryXmlTests
     public void DecodesTypedValuesAndStructure()
     {
         Assert.Equal(
-            "<doc xmlns:p=\"urn:x\"><p:item id=\"42\">-12.50</p:item><!-- note -->" +
+            "<doc xmlns:p=\"urn:x\"><p:item id=\"42\">-12.50</p:item><!-- note --><![CDATA[x<y]]>&amp;t" +
             "<v>h\u00e9llo</v><v>AQID</v><v>2001-02-03T04:05:06.007</v><v>2008-05-12</v>a&lt;b</doc>",
             BinaryXml.ToText(Document()));
     }

@@ -117,7 +117,7 @@ public static partial class BinaryXml
                         }
                     case CData:
                         CloseStartTag();
-                        _sb.Append("<![CDATA[");
+                        _sb.Append("<![CDATA[").Append(Text());
                         while (_pos < _data.Length && _data[_pos] != EndCData)
                         {
                             _pos++;
@@ -128,7 +128,7 @@ public static partial class BinaryXml
                         break;
                     case XmlText:
                         CloseStartTag();
-                        _sb.Append(Text());
+                        _sb.Append(Escape(Text(), attribute: false));
                         break;
                     // Nesting wrappers and end markers.
                     case EndNest:
