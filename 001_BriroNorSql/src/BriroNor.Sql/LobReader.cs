@@ -87,7 +87,8 @@ internal sealed class LobReader(MdfFile file)
         long previous = 0;
         for (int i = 0, off = 6; i < count && off + 16 <= node.Length; i++, off += 16)
         {
-            long endHint = BinaryPrimitives.ReadInt64LittleEndian(node[off..]);
+            long endHint = Math.Min(BinaryPrimitives.ReadInt64LittleEndian(node[off..]), length);
+            if (endHint < previous) return null;
             var row = RowId(node[(off + 8)..]);
             var child = Record(row);
             if (child is null) return null;
