@@ -34,6 +34,7 @@ public readonly ref struct Record
         {
             _nullBitmap = at;
             at += (ColumnCount + 7) / 8;
+            if (at > data.Length) return;
         }
         if ((flags & 0x20) != 0)
         {
