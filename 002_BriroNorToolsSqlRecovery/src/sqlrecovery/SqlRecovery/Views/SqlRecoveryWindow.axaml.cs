@@ -99,7 +99,9 @@ public partial class SqlRecoveryWindow : Window
             "Save recovery report", "recovery-report.txt", FilePicker.FilterTxt);
         if (path != null && Vm != null)
         {
-            await File.WriteAllTextAsync(path, Vm.BuildReport());
+            Vm.SaveError = null;
+            try { await File.WriteAllTextAsync(path, Vm.BuildReport()); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Vm.SaveError = ex.Message; }
         }
     }
 
@@ -845,6 +847,7 @@ public partial class SqlRecoveryWindow : Window
                             }
                         }
                     }, Border.BackgroundProperty, "AccentSoftBrush"),
+                    ErrorBanner("SaveError", 680),
                     new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
