@@ -15,7 +15,7 @@ internal sealed class LobReader(MdfFile file)
     {
         byte[]? bytes = ReadBytes(pointer);
         if (bytes is null) return null;
-        return column.TypeId == 0xF1 ? BinaryXml.ToText(bytes) : SqlTypes.Decode(column, bytes);
+        return column.TypeId == SqlTypes.Xml ? BinaryXml.ToText(bytes) : SqlTypes.Decode(column, bytes);
     }
 
     public object? ReadTextPointer(ReadOnlySpan<byte> pointer, SqlColumn column)
@@ -156,13 +156,13 @@ internal sealed class LobReader(MdfFile file)
         var header = PageHeader.Read(page);
         if (row.Slot >= header.SlotCount)
             return null;
-        int at = BinaryPrimitives.ReadUInt16LittleEndian(page.AsSpan(8190 - 2 * row.Slot));
-        if (at < PageHeader.Size || at + 14 > 8192)
+        int at = BinaryPrimitives.ReadUInt16LittleEndian(page.AsSpan(MdfFile.PageSize - 2 * (row.Slot + 1)));
+        if (at < PageHeader.Size || at + 14 > MdfFile.PageSize)
             return null;
         int length = BinaryPrimitives.ReadUInt16LittleEndian(page.AsSpan(at + 2));
-        if (length < 14 || at + length > 8192)
+        if (length < 14 || at + length > MdfFile.PageSize)
             return null;
-        return ((int)BinaryPrimitives.ReadUInt16LittleEndian(page.AsSpan(at + 12)),
+        return (BinaryPrimitives.ReadUInt16LittleEndian(page.AsSpan(at + 12)),
                 page.AsSpan(at + 14, length - 14).ToArray());
     }
 }

@@ -176,8 +176,8 @@ public sealed class SqlDatabase : IDisposable
 
         // --- sysclsobjs: class 50 = database-level schema container names
         var schemaName = new Dictionary<int, string>();
-        if (FirstRoot(SysClsObjs) is { } e1)
-            foreach (var (pg, off) in Records(e1))
+        if (FirstRoot(SysClsObjs) is { } clsObjsUnit)
+            foreach (var (pg, off) in Records(clsObjsUnit))
             {
                 var r = new Record(pg.AsSpan(off));
                 if (!r.Valid || r.Kind != RecordKind.Primary || r.FixedLength < 5) continue;
@@ -188,9 +188,9 @@ public sealed class SqlDatabase : IDisposable
 
         // --- sysschobjs: user tables
         var tableInfo = new Dictionary<int, (string Schema, string Name)>();
-        if (FirstRoot(SysSchObjs) is not { } e2) throw new InvalidDataException(
+        if (FirstRoot(SysSchObjs) is not { } schObjsUnit) throw new InvalidDataException(
             "The table list of this database (sysschobjs) could not be read.");
-        foreach (var (pg, off) in Records(e2))
+        foreach (var (pg, off) in Records(schObjsUnit))
         {
             var r = new Record(pg.AsSpan(off));
             if (!r.Valid || r.Kind != RecordKind.Primary || r.FixedLength < 15) continue;
@@ -204,8 +204,8 @@ public sealed class SqlDatabase : IDisposable
         // --- syscolpars: columns (subtype 0 only)
         var colInfo = new Dictionary<int, List<(int Id, string Name, byte TypeId, short MaxLen, byte Prec,
                                                 byte Scale, int Flags)>>();
-        if (FirstRoot(SysColPars) is { } e3)
-            foreach (var (pg, off) in Records(e3))
+        if (FirstRoot(SysColPars) is { } colParsUnit)
+            foreach (var (pg, off) in Records(colParsUnit))
             {
                 var r = new Record(pg.AsSpan(off));
                 if (!r.Valid || r.Kind != RecordKind.Primary || r.FixedLength < 27) continue;
@@ -276,8 +276,7 @@ public sealed class SqlDatabase : IDisposable
         CancellationToken ct = default)
     {
         var lob = new LobReader(_file);
-        var wantCols = table.Columns;
-        if (wantCols.Count == 0 || table.Compressed) yield break;
+        if (table.Columns.Count == 0 || table.Compressed) yield break;
         if (!_pagesByUnit.TryGetValue(table.InRowUnit, out var pages)) yield break;
 
         foreach (var pid in pages)

@@ -158,8 +158,8 @@ public static class SqlExporter
     {
         string type = c.TypeId switch
         {
-            189 => "binary(8)",       // timestamp
-            240 => "varbinary(max)",  // CLR types
+            SqlTypes.Timestamp => "binary(8)",
+            SqlTypes.Udt => "varbinary(max)",  // CLR types
             _ => c.TypeName,
         };
         return type + (c.IsIdentity ? " IDENTITY" : "");
@@ -184,7 +184,7 @@ public static class SqlExporter
                 continue;
             }
 
-            string base0 = SafeName(table.Schema + "." + table.Name), name = base0;
+            string name = SafeName(table.Schema + "." + table.Name);
             for (int n = 2; !used.Add(name); n++) name = SafeName($"{table.Schema}.{table.Name} ({n})");
 
             using var stream = new StreamWriter(new FileStream(Path.Combine(folder, name + ".csv"), FileMode.CreateNew, FileAccess.Write),

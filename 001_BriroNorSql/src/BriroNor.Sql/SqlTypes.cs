@@ -91,7 +91,7 @@ public static class SqlTypes {
 
     static int TimeBytes(byte scale) => scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
 
-    /// <summary>Converts one column's raw value bytes (<see cref="RowReader.Value"/>) to a .NET value.</summary>
+    /// <summary>Converts one column's raw value bytes to a .NET value.</summary>
     /// <param name="c">
     /// The column, for its type, precision and scale.
     /// </param>
@@ -109,8 +109,8 @@ public static class SqlTypes {
             case BigInt: return BinaryPrimitives.ReadInt64LittleEndian(v);
             case Real: return BinaryPrimitives.ReadSingleLittleEndian(v);
             case Float: return BinaryPrimitives.ReadDoubleLittleEndian(v);
-            case Money: return (decimal)BinaryPrimitives.ReadInt64LittleEndian(v) / 10000m; // money = int64 at scale 4
-            case SmallMoney: return (decimal)BinaryPrimitives.ReadInt32LittleEndian(v) / 10000m; // smallmoney = int32 at scale 4
+            case Money: return BinaryPrimitives.ReadInt64LittleEndian(v) / 10000m; // money = int64 at scale 4
+            case SmallMoney: return BinaryPrimitives.ReadInt32LittleEndian(v) / 10000m; // smallmoney = int32 at scale 4
             case Decimal:
             case Numeric: return DecodeDecimal(v, c.Scale);
             case Bit: return v.Length > 0 && v[0] != 0;
