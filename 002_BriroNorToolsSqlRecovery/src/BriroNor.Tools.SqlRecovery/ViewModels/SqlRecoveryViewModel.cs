@@ -188,7 +188,7 @@ public sealed partial class SqlRecoveryViewModel : ToolShellViewModel, IDisposab
 			};
 			Tables.Add(t);
 		}
-		DatabaseInfo = $"{db.VersionName} · {Format.Size(db.PageCount * 8192L)} · {Path.GetDirectoryName(FilePath)}";
+		DatabaseInfo = $"{db.VersionName} · {Format.Size(db.PageCount * MdfFile.PageSize)} · {Path.GetDirectoryName(FilePath)}";
 		var totalRows = items.Sum(i => i.Rows);
 		TablesSummary = items.Count == 0
 			? "No user tables were found in this file."
@@ -352,8 +352,7 @@ public sealed partial class SqlRecoveryViewModel : ToolShellViewModel, IDisposab
 		try
 		{
 			var db = _db;
-			var result = await Task.Run(() => SqlExporter.Export(db, tables, output, options, progress, ct), ct);
-			_result = result;
+			_result = await Task.Run(() => SqlExporter.Export(db, tables, output, options, progress, ct), ct);
 			if (demo) Licensing.RecordDemoSave();
 			ShowResult(_result);
 			Step = SqlStep.Done;
@@ -381,7 +380,7 @@ public sealed partial class SqlRecoveryViewModel : ToolShellViewModel, IDisposab
 			(r.DeletedRows > 0 ? $" {Format.Plural(r.DeletedRows, "deleted row")} {Format.Were(r.DeletedRows)} included and marked." : "");
 		ResultWarnings = string.Join(Environment.NewLine, r.Warnings);
 		ResultLimited = r.SkippedByLimit > 0;
-		ResultLimitText = $"Free demo: the first 25 rows of each table were saved; {Format.Plural(r.SkippedByLimit, "more row")} can be recovered. {Licensing.FreeSavesText} Buy the full version to save every row.";
+		ResultLimitText = $"Free demo: the first {SqlTool.DemoRows} rows of each table were saved; {Format.Plural(r.SkippedByLimit, "more row")} can be recovered. {Licensing.FreeSavesText} Buy the full version to save every row.";
 		OpenLabel = IsScript ? "Open script" : "Open folder";
 	}
 
